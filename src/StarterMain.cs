@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Diagnostics;
+using System.Windows.Forms;
 
 namespace TormeTor
 {
@@ -158,7 +159,11 @@ namespace TormeTor
                 {
                     process.Start();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // A target that can't be started is reported to the user.
+                    MessageBox.Show(ex.Message, exepathname, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
 
             } while (checkVersion);
         }
