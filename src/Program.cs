@@ -57,15 +57,15 @@ namespace TormeTor
             if (WinVersion >= new Version(6, 1))
             {
                 //ApplicationUserModelIDを取得
-                IntPtr apipAppID;
-                int ret = GetCurrentProcessExplicitAppUserModelID(out apipAppID);
+                IntPtr ptrAppID;
+                int ret = GetCurrentProcessExplicitAppUserModelID(out ptrAppID);
                 if (ret == 0)
                 {
                     //正しく取得できたら変換
-                    UserModelID = Marshal.PtrToStringUni(apipAppID);
+                    UserModelID = Marshal.PtrToStringUni(ptrAppID);
                     // The shell allocates the returned string with the COM task allocator, so it
                     // is freed here after being copied into a managed string.
-                    Marshal.FreeCoTaskMem(apipAppID);
+                    Marshal.FreeCoTaskMem(ptrAppID);
                 }
                 //ApplicationUserModelIDが取得できていなければデフォルトを設定
                 if (UserModelID == "")

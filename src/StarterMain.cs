@@ -41,7 +41,7 @@ namespace TormeTor
             string updatename;
             string exepathname;
             FileVersionInfo exeinfo;
-            int oldversio;
+            int oldversion;
             string oldpathname;
             Process process;
 
@@ -67,15 +67,15 @@ namespace TormeTor
             string currdir = Directory.GetCurrentDirectory();
 
             // 設定ファイルから実際に起動するファイルを調べる
-            string exerollname = Path.Combine(currdir, xmlVersionFile);
+            string xmlpathname = Path.Combine(currdir, xmlVersionFile);
             // The do/while(false) lets any failed check break out while keeping the defaults.
             do {
-                if ( ! File.Exists(exerollname) ) { break; }
+                if ( ! File.Exists(xmlpathname) ) { break; }
 
                 xdoc = new XmlDocument();
                 try
                 {
-                    xdoc.Load(exerollname);
+                    xdoc.Load(xmlpathname);
                     result = true;
                 }
                 catch
@@ -127,8 +127,8 @@ namespace TormeTor
                         try
                         {
                             exeinfo = FileVersionInfo.GetVersionInfo(exepathname);
-                            oldversio = exeinfo.FilePrivatePart;
-                            oldpathname = Path.Combine(Path.GetDirectoryName(exepathname), "rcsm_" + oldversio + ".exe");
+                            oldversion = exeinfo.FilePrivatePart;
+                            oldpathname = Path.Combine(Path.GetDirectoryName(exepathname), "rcsm_" + oldversion + ".exe");
                             if (File.Exists(oldpathname)) { File.Delete(oldpathname); }
                             File.Move(exepathname, oldpathname);
                         }
