@@ -187,8 +187,8 @@ namespace TormeTor
                         if (doClose)
                         {
                             process.CloseMainWindow();
-                            // Waits at most 60 * 1000 = 60,000 ms for the process to exit after
-                            // its window is asked to close.
+                            // Waits up to a minute for the process to exit after its window is
+                            // asked to close.
                             retryChk = process.WaitForExit(60 * 1000);
 
                             // 指定時間を超過してもプロセスが終了しない場合は強制終了
